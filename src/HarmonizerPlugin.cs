@@ -51,6 +51,9 @@ namespace InventoryHarmonizer
             // FileSystemWatcher raises events on a worker thread; Config.Reload and Unity calls
             // must stay on the main thread, so the handler only sets a volatile flag.
             _watcher.Changed += (_, __) => _reloadConfig = true; // flag only; reloaded on the main thread.
+            // Editors that save by writing a new file, or by renaming one over the old, raise these instead.
+            _watcher.Created += (_, __) => _reloadConfig = true;
+            _watcher.Renamed += (_, __) => _reloadConfig = true;
             _watcher.EnableRaisingEvents = true;
             // The write time is recorded at startup so the first watcher event after the file is
             // saved can be compared against it.
