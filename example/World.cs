@@ -74,7 +74,11 @@ public static class World
     // A container appears in the world; a name the world has no prefab for is a modded container piece.
     public static Container Spawn(string name)
     {
-        if (!Prefabs.ContainsKey(name)) ZNetScene.instance?.m_prefabs.Add(NewContainer(name, true).gameObject);
+        if (!Prefabs.ContainsKey(name))
+        {
+            var prefab = NewContainer(name, true).gameObject;
+            ZNetScene.instance?.m_prefabs.Add(prefab);
+        }
         return Object.Instantiate(Prefabs[name]).GetComponent<Container>();
     }
 

@@ -57,7 +57,7 @@ namespace InventoryHarmonizer
             {
                 // The exception is logged and swallowed so MultiCraft still runs, just without
                 // backpack items.
-                HarmonizerPlugin.Log.LogWarning("MultiCraft + AdventureBackpacks: " + ex.Message);
+                HarmonizerPlugin.Log.LogWarning("MultiCraft + AdventureBackpacks: " + (ex.InnerException ?? ex).Message);
             }
         }
 

@@ -116,7 +116,7 @@ namespace InventoryHarmonizer
             // instead of after the area reloads; a failure is logged, not thrown into piece
             // placement.
             try { _vssRegister.Invoke(null, new object[] { container }); }
-            catch (Exception e) { HarmonizerPlugin.Log.LogWarning("VSS: registration failed: " + e.Message); }
+            catch (Exception e) { HarmonizerPlugin.Log.LogWarning("VSS: registration failed: " + (e.InnerException ?? e).Message); }
         }
 
         private static void Parse(string value, System.Collections.Generic.HashSet<string> into)
