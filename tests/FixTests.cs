@@ -31,10 +31,12 @@ public class FixTests : HostTest
     public void VssExtraAndExcludedPrefabs()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-        File.WriteAllText(ConfigPath, "[VSS + modded containers]\nExtraPrefabs = , rootchestb, ModChestC ,\nExcludedPrefabs = MODCHESTB, , modchestc\n");
+        File.WriteAllText(ConfigPath, "[VSS + modded containers]\nExtraPrefabs = , rootchestb, ModChestC ,\nExcludedPrefabs = MODCHESTB, , modchestc\nLogContainerPrefabs = true\n");
         Start(null, typeof(VssPlugin));
         World.NewContainer("RootChestB", true).m_rootObjectOverride = new UnityEngine.GameObject().AddComponent<ZNetView>();
         Assert.True(Links(World.Build("RootChestB")));
+        World.Build("RootChestB");
+        Assert.Equal(1, Count("VSS: container prefab 'RootChestB' -> linked"));
         Assert.False(Links(World.Build("ModChestB")));
         Assert.False(Links(World.Build("ModChestC")));
     }
