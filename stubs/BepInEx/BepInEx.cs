@@ -47,7 +47,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths
@@ -85,8 +84,7 @@ namespace BepInEx.Bootstrap
             var metadata = pluginType.GetCustomAttribute<BepInPlugin>();
             var info = new PluginInfo { Metadata = metadata, Location = location ?? pluginType.Assembly.Location };
             PluginInfos[metadata.GUID] = info;
-            info.Instance = (BaseUnityPlugin)new GameObject(metadata.Name).AddComponent(pluginType);
-            return info.Instance;
+            return (BaseUnityPlugin)new GameObject(metadata.Name).AddComponent(pluginType);
         }
     }
 }
@@ -132,7 +130,7 @@ namespace BepInEx.Configuration
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description;
             AcceptableValues = acceptableValues;

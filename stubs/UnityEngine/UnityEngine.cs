@@ -90,9 +90,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -169,7 +167,7 @@ namespace UnityEngine
         public static float Clamp(float value, float min, float max) => Math.Clamp(value, min, max);
     }
 
-    public enum AudioType { WAV = 20, OGGVORBIS = 14 }
+    public enum AudioType { WAV, OGGVORBIS }
 
     public class AudioClip : Object
     {
