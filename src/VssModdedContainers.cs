@@ -1,5 +1,7 @@
 using System;
-using BepInEx;
+using System.Collections.Generic;
+using System.Reflection;
+using BepInEx.Configuration;
 using HarmonyLib;
 
 namespace InventoryHarmonizer
@@ -9,19 +11,19 @@ namespace InventoryHarmonizer
         internal const string VssGuid = "georo.vss";
         private const string OldBridgeGuid = "vssbridge.containers";
 
-        private static readonly System.Collections.Generic.HashSet<string> Extra =
+        private static readonly HashSet<string> Extra =
             new(StringComparer.OrdinalIgnoreCase);
-        private static readonly System.Collections.Generic.HashSet<string> Excluded =
+        private static readonly HashSet<string> Excluded =
             new(StringComparer.OrdinalIgnoreCase);
-        private static BepInEx.Configuration.ConfigEntry<bool> _logContainers;
+        private static ConfigEntry<bool> _logContainers;
         /// <summary>
         /// Keyed by prefab name; the verdict is computed and logged once per prefab for the
         /// session, so list changes apply only after restart.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, bool> Cache = new();
-        private static System.Reflection.MethodInfo _vssRegister;
+        private static readonly Dictionary<string, bool> Cache = new();
+        private static MethodInfo _vssRegister;
 
-        internal static void Apply(BepInEx.Configuration.ConfigFile config, HarmonyLib.Harmony harmony)
+        internal static void Apply(ConfigFile config, Harmony harmony)
         {
             if (!HarmonizerPlugin.Loaded(VssGuid)) return;
             var enabled = config.Bind("VSS + modded containers", "Enabled", true,
@@ -42,17 +44,17 @@ namespace InventoryHarmonizer
                     "VSS: the old VSS Container Bridge is installed; remove it. Skipping this fix to avoid patching twice.");
                 return;
             }
-            var scanner = HarmonyLib.AccessTools.TypeByName("VSS.VssStorageScanner");
+            var scanner = AccessTools.TypeByName("VSS.VssStorageScanner");
             // A Supported(Container, bool) overload means VSS handles modded containers itself;
             // patching as well would duplicate that.
             if (scanner != null && scanner.GetMethod("Supported",
-                    System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static,
+                    BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static,
                     null, new[] { typeof(Container), typeof(bool) }, null) != null)
             {
                 HarmonizerPlugin.Log.LogInfo("VSS: this VSS version supports modded containers itself; fix not needed.");
                 return;
             }
-            var target = HarmonyLib.AccessTools.Method("VSS.VssStorageScanner:Supported", new[] { typeof(Container) });
+            var target = AccessTools.Method("VSS.VssStorageScanner:Supported", new[] { typeof(Container) });
             if (target == null)
             {
                 HarmonizerPlugin.Log.LogWarning("VSS: VssStorageScanner.Supported(Container) not found; this fix is inactive.");
@@ -61,11 +63,11 @@ namespace InventoryHarmonizer
             // Lists are read once here; names match case-insensitively, blank entries are dropped.
             Parse(extra.Value, Extra);
             Parse(excluded.Value, Excluded);
-            harmony.Patch(target, postfix: new HarmonyLib.HarmonyMethod(typeof(VssModdedContainers), nameof(SupportedPostfix)));
-            _vssRegister = HarmonyLib.AccessTools.Method("VSS.VssContainerAwakePatch:Postfix", new[] { typeof(Container) });
-            var setCreator = HarmonyLib.AccessTools.Method(typeof(Piece), "SetCreator");
+            harmony.Patch(target, postfix: new HarmonyMethod(typeof(VssModdedContainers), nameof(SupportedPostfix)));
+            _vssRegister = AccessTools.Method("VSS.VssContainerAwakePatch:Postfix", new[] { typeof(Container) });
+            var setCreator = AccessTools.Method(typeof(Piece), "SetCreator");
             if (_vssRegister != null && setCreator != null)
-                harmony.Patch(setCreator, postfix: new HarmonyLib.HarmonyMethod(typeof(VssModdedContainers), nameof(SetCreatorPostfix)));
+                harmony.Patch(setCreator, postfix: new HarmonyMethod(typeof(VssModdedContainers), nameof(SetCreatorPostfix)));
             else
                 HarmonizerPlugin.Log.LogWarning("VSS: could not hook piece placement; new modded containers link after the area reloads.");
             HarmonizerPlugin.Log.LogInfo("VSS: modded containers can be linked.");
@@ -119,7 +121,7 @@ namespace InventoryHarmonizer
             catch (Exception e) { HarmonizerPlugin.Log.LogWarning("VSS: registration failed: " + (e.InnerException ?? e).Message); }
         }
 
-        private static void Parse(string value, System.Collections.Generic.HashSet<string> into)
+        private static void Parse(string value, HashSet<string> into)
         {
             if (string.IsNullOrEmpty(value)) return;
             foreach (var part in value.Split(','))
