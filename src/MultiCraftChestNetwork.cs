@@ -29,14 +29,14 @@ namespace InventoryHarmonizer
             var prefix = checkScope != null ? AccessTools.Method(checkScope, "Prefix") : null;
             // CheckScope's Finalizer is used as a Harmony finalizer here too, so it runs even when
             // GetAvailableItems throws.
-            var postfix = checkScope != null ? AccessTools.Method(checkScope, "Finalizer") : null;
-            if (getAvailable == null || prefix == null || postfix == null)
+            var finalizer = checkScope != null ? AccessTools.Method(checkScope, "Finalizer") : null;
+            if (getAvailable == null || prefix == null || finalizer == null)
             {
                 HarmonizerPlugin.Log.LogWarning("MultiCraft + ChestNetwork: a mod changed internally; this fix is inactive.");
                 return;
             }
             // MultiCraft's call is synchronous, so the marker is opened and closed within it.
-            harmony.Patch(getAvailable, prefix: new HarmonyMethod(prefix), finalizer: new HarmonyMethod(postfix));
+            harmony.Patch(getAvailable, prefix: new HarmonyMethod(prefix), finalizer: new HarmonyMethod(finalizer));
             HarmonizerPlugin.Log.LogInfo("MultiCraft + ChestNetwork: MultiCraft now counts ChestNetwork chests.");
         }
     }
