@@ -29,7 +29,7 @@ namespace InventoryHarmonizer
         private sealed class Sound
         {
             public ConfigEntry<string> ClipList; // which config list plays this sound; read live
-            public AudioClip[] Clips;            // the goblin prefab's original clips, put back when no clip applies
+            public AudioClip[] OriginalClips;    // the goblin prefab's original clips, put back when no clip applies
             public float MinPitch, MaxPitch, MinVol, MaxVol;
         }
         private static readonly Dictionary<string, AudioClip> Clips = new Dictionary<string, AudioClip>(StringComparer.OrdinalIgnoreCase);
@@ -185,7 +185,7 @@ namespace InventoryHarmonizer
                     if (Sounds.ContainsKey(key)) continue; // shared between goblin types
                     // The prefab's own clips, pitch and volume are saved so each play can reset
                     // the instance before deciding what to swap in.
-                    Sounds[key] = new Sound { ClipList = clipList, Clips = sfx.m_audioClips, MinPitch = sfx.m_minPitch, MaxPitch = sfx.m_maxPitch, MinVol = sfx.m_minVol, MaxVol = sfx.m_maxVol };
+                    Sounds[key] = new Sound { ClipList = clipList, OriginalClips = sfx.m_audioClips, MinPitch = sfx.m_minPitch, MaxPitch = sfx.m_maxPitch, MinVol = sfx.m_minVol, MaxVol = sfx.m_maxVol };
                 }
             }
         }
@@ -195,7 +195,7 @@ namespace InventoryHarmonizer
             if (!_enabled.Value || !Sounds.TryGetValue(PrefabName(__instance.gameObject), out Sound s)) return;
             // Reset first: this instance may have been given a single clip or zero volume on an
             // earlier play.
-            __instance.m_audioClips = s.Clips;
+            __instance.m_audioClips = s.OriginalClips;
             __instance.m_minPitch = s.MinPitch;
             __instance.m_maxPitch = s.MaxPitch;
             __instance.m_minVol = s.MinVol;
